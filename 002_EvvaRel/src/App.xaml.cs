@@ -8,7 +8,6 @@
 using System.CodeDom.Compiler;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Shapes;
 using System.Windows.Threading;
 using System.Threading.Tasks;
 using System.Text;

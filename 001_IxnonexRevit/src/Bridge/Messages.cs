@@ -32,6 +32,30 @@ internal sealed class RevitScreenshotProgressMessage
     public string Severity { get; set; } = "info";
 }
 
+internal sealed class IssueCaptureProgressMessage
+{
+    [JsonProperty("type")]
+    public string Type => "issue-capture-progress";
+
+    [JsonProperty("reason")]
+    public string? Reason { get; set; }
+
+    [JsonProperty("operationId")]
+    public string OperationId { get; set; } = string.Empty;
+
+    [JsonProperty("phase")]
+    public string Phase { get; set; } = string.Empty;
+
+    [JsonProperty("captureMode")]
+    public string CaptureMode { get; set; } = "view";
+
+    [JsonProperty("message")]
+    public string Message { get; set; } = string.Empty;
+
+    [JsonProperty("severity")]
+    public string Severity { get; set; } = "info";
+}
+
 internal sealed class CurrentModelMessage
 {
     [JsonProperty("type")]

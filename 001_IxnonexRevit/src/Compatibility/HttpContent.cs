@@ -11,6 +11,9 @@ namespace Ixnonex.Revit.Compatibility
 
         internal abstract Task<byte[]> ReadAsByteArrayAsync();
 
+        internal async Task<string> ReadAsStringAsync()
+            => System.Text.Encoding.UTF8.GetString(await ReadAsByteArrayAsync().ConfigureAwait(false));
+
         /// <summary>
         /// No-op here; derived content releases its own resources.
         /// </summary>

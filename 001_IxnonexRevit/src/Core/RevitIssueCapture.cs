@@ -501,7 +501,7 @@ internal static class RevitIssueCapture
     {
         if (string.IsNullOrWhiteSpace(value)) return "(none)";
         var trimmed = value.Trim();
-        return trimmed[..Math.Min(12, trimmed.Length)];
+        return trimmed.Substring(0, Math.Min(12, trimmed.Length));
     }
 
     private static string ElementIdValue(ElementId elementId)

@@ -378,3 +378,35 @@ internal sealed class RevitUpdateLaunchResult
     internal static RevitUpdateLaunchResult Success() => new(true, "ok");
     internal static RevitUpdateLaunchResult Failed(string reason) => new(false, reason);
 }
+
+internal sealed class RevitUpdateCheckResult
+{
+    private RevitUpdateCheckResult(string status, string reason, string currentVersion, string manifestVersion, RevitUpdateManifest? manifest, RevitUpdateValidationResult? validation)
+    {
+        Status = status;
+        Reason = reason;
+        CurrentVersion = currentVersion;
+        ManifestVersion = manifestVersion;
+        Manifest = manifest;
+        Validation = validation;
+    }
+
+    /// <summary>
+    /// "none", "failed" or "available", as the update state file records it.
+    /// </summary>
+    internal string Status { get; }
+    internal string Reason { get; }
+    internal string CurrentVersion { get; }
+    internal string ManifestVersion { get; }
+    internal RevitUpdateManifest? Manifest { get; }
+    internal RevitUpdateValidationResult? Validation { get; }
+
+    internal static RevitUpdateCheckResult None(string reason, string currentVersion, string manifestVersion)
+        => new("none", reason, currentVersion, manifestVersion, null, null);
+
+    internal static RevitUpdateCheckResult Failed(string reason, string currentVersion)
+        => new("failed", reason, currentVersion, string.Empty, null, null);
+
+    internal static RevitUpdateCheckResult Available(string currentVersion, RevitUpdateManifest manifest, RevitUpdateValidationResult validation)
+        => new("available", "ok", currentVersion, manifest.Version, manifest, validation);
+}
