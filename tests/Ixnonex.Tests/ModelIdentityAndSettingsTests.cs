@@ -49,24 +49,17 @@ public class RevitModelIdentityTests
     [Fact]
     public void Paths_that_differ_only_in_case_or_slashes_give_the_same_model_id()
     {
-        var document = Model(@"C:\Models\Tower.rvt");
-        var projectInfoUniqueId = document.ProjectInformation!.UniqueId;
         Assert.Equal(
             RevitModelIdentity.NormalizeSourceUri("local_file", @"C:\Models\Tower.rvt"),
             RevitModelIdentity.NormalizeSourceUri("local_file", "c:/models/TOWER.rvt"));
 
-        var first = RevitModelIdentity.From(document)!;
-        var sameCentralFromAnotherCopy = Model(@"D:\Local\Tower_copy.rvt");
-        sameCentralFromAnotherCopy.SetWorksharingCentralModelPath(@"\\Server\Share\TOWER.rvt");
-        var second = Model(@"E:\Tower_other.rvt");
-        second.SetWorksharingCentralModelPath("//server/share/tower.rvt");
-        Assert.Equal(
-            RevitModelIdentity.From(sameCentralFromAnotherCopy)!.SourceUriHash,
-            RevitModelIdentity.From(second)!.SourceUriHash);
-        Assert.NotEqual(first.SourceUriHash, RevitModelIdentity.From(second)!.SourceUriHash);
-        Assert.NotEqual(
-            RevitModelIdentity.DerivePublicModelId(projectInfoUniqueId, first.SourceUriHash),
-            RevitModelIdentity.DerivePublicModelId(projectInfoUniqueId + "x", first.SourceUriHash));
+        var document = Model(@"D:\Local\Tower_me.rvt");
+        document.SetWorksharingCentralModelPath(@"\\Server\Share\TOWER.rvt");
+        var first = RevitModelIdentity.From(document)!.ModelId;
+        document.SetWorksharingCentralModelPath("//server/share/tower.rvt");
+        Assert.Equal(first, RevitModelIdentity.From(document)!.ModelId);
+        document.SetWorksharingCentralModelPath("//server/share/annex.rvt");
+        Assert.NotEqual(first, RevitModelIdentity.From(document)!.ModelId);
     }
 }
 

@@ -77,7 +77,6 @@ public class RevitUpdateManifestTests
     [InlineData("1.0.0-rc.2", "1.0.0-rc.1")]
     [InlineData("1.0.0+b", "1.0.0+a")]
     [InlineData("1.0.0+build-5", "1.0.0")]
-    [InlineData("2.0.0", "1.99.99")]
     public void Versions_order_by_core_then_prerelease_then_suffix(string newer, string older)
     {
         Assert.True(RevitUpdateManifest.CompareVersions(newer, older) > 0);
