@@ -14,7 +14,6 @@ namespace Autodesk.Revit.DB
         public bool Equals(ElementId? other) => other is not null && other.Value == Value;
         public override bool Equals(object? obj) => Equals(obj as ElementId);
         public override int GetHashCode() => Value.GetHashCode();
-        public override string ToString() => Value.ToString(System.Globalization.CultureInfo.InvariantCulture);
         public static bool operator ==(ElementId? left, ElementId? right) => left is null ? right is null : left.Equals(right);
         public static bool operator !=(ElementId? left, ElementId? right) => !(left == right);
     }
@@ -48,7 +47,6 @@ namespace Autodesk.Revit.DB
             Category = category;
         }
 
-        public Document? Document { get; internal set; }
         public ElementId Id { get; internal set; } = ElementId.InvalidElementId;
         public string UniqueId { get; internal set; } = string.Empty;
         public virtual string Name { get; set; }
@@ -132,7 +130,6 @@ namespace Autodesk.Revit.DB
             var id = _nextId++;
             element.Id = new ElementId(id);
             element.UniqueId = Guid.NewGuid().ToString() + "-" + id.ToString("x8", System.Globalization.CultureInfo.InvariantCulture);
-            element.Document = this;
             _elements.Add(element);
             return element;
         }
@@ -177,12 +174,8 @@ namespace Autodesk.Revit.DB
     {
         public Transaction(Document document, string name)
         {
-            Document = document;
-            Name = name;
         }
 
-        public Document Document { get; }
-        public string Name { get; }
         public bool HasStarted { get; private set; }
 
         public void Start() => HasStarted = true;

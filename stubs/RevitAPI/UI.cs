@@ -186,10 +186,9 @@ namespace Autodesk.Revit.UI
             get => Document.ActiveView ?? throw new InvalidOperationException("No view is active.");
             set
             {
-                var previous = Document.ActiveView;
                 Document.ActiveView = value;
                 if (!_openViews.Any(open => open.ViewId == value.Id)) _openViews.Add(new UIView(value.Id));
-                _application.OnViewActivated(new ViewActivatedEventArgs(Document, value, previous));
+                _application.OnViewActivated(new ViewActivatedEventArgs(Document));
             }
         }
 
@@ -228,12 +227,10 @@ namespace Autodesk.Revit.UI
         public PushButtonData(string name, string text, string assemblyName, string className) : base(name)
         {
             Text = text;
-            AssemblyName = assemblyName;
             ClassName = className;
         }
 
         public string Text { get; }
-        public string AssemblyName { get; }
         public string ClassName { get; }
     }
 
@@ -354,8 +351,6 @@ namespace Autodesk.Revit.UI
 
     public sealed class DockablePane
     {
-        private bool _shown;
-
         internal DockablePane(DockablePaneId id, string title, IDockablePaneProvider provider)
         {
             Id = id;
@@ -369,8 +364,9 @@ namespace Autodesk.Revit.UI
         /// <summary>Stand-in: the provider the add-in registered.</summary>
         public IDockablePaneProvider Provider { get; }
 
-        public void Show() => _shown = true;
-        public bool IsShown() => _shown;
+        public void Show()
+        {
+        }
     }
 }
 
@@ -389,15 +385,8 @@ namespace Autodesk.Revit.UI.Events
 {
     public sealed class ViewActivatedEventArgs : EventArgs
     {
-        public ViewActivatedEventArgs(Document document, View currentActiveView, View? previousActiveView)
-        {
-            Document = document;
-            CurrentActiveView = currentActiveView;
-            PreviousActiveView = previousActiveView;
-        }
+        public ViewActivatedEventArgs(Document document) => Document = document;
 
         public Document Document { get; }
-        public View CurrentActiveView { get; }
-        public View? PreviousActiveView { get; }
     }
 }
