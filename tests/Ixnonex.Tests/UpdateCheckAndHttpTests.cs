@@ -84,13 +84,14 @@ public class RevitUpdateManifestTests
     }
 
     [Theory]
-    [InlineData("https://other.example/EvvaRel.exe", "2025", "installer_origin_mismatch")]
-    [InlineData("downloads/EvvaRel.exe", "2025", "installer_relative_url_not_rooted")]
-    [InlineData("/downloads/../EvvaRel.exe", "2025", "installer_unsafe_path")]
-    [InlineData("/downloads\\EvvaRel.exe", "2025", "installer_unsafe_path")]
-    [InlineData("/downloads/EvvaRel.exe", "2020", "unsupported_year")]
-    [InlineData("https://chat.example/EvvaRel.exe", "2027", "ok")]
-    public void Installer_and_package_addresses_must_be_safe_and_on_the_settings_origin(string installerUrl, string year, string expectedReason)
+    [InlineData("https://other.example/EvvaRel.exe", "2025", "/p.zip", "installer_origin_mismatch")]
+    [InlineData("downloads/EvvaRel.exe", "2025", "/p.zip", "installer_relative_url_not_rooted")]
+    [InlineData("/downloads/../EvvaRel.exe", "2025", "/p.zip", "installer_unsafe_path")]
+    [InlineData("/downloads\\EvvaRel.exe", "2025", "/p.zip", "installer_unsafe_path")]
+    [InlineData("/downloads/EvvaRel.exe", "2020", "/p.zip", "unsupported_year")]
+    [InlineData("/downloads/EvvaRel.exe", "2024", "http://chat.example/p.zip", "package_origin_mismatch")]
+    [InlineData("https://chat.example/EvvaRel.exe", "2027", "/p.zip", "ok")]
+    public void Installer_and_package_addresses_must_be_safe_and_on_the_settings_origin(string installerUrl, string year, string packageUrl, string expectedReason)
     {
         var sha = new string('b', 64);
         var manifest = new RevitUpdateManifest
@@ -99,7 +100,7 @@ public class RevitUpdateManifestTests
             Version = "2.0.0",
             Installer = new RevitUpdateArtifact { Url = installerUrl, Sha256 = sha },
         };
-        manifest.Packages[year] = new RevitUpdateArtifact { Url = "/packages/" + year + ".zip", Sha256 = sha };
+        manifest.Packages[year] = new RevitUpdateArtifact { Url = packageUrl, Sha256 = sha };
 
         Assert.Equal(expectedReason, manifest.Validate(new Uri("https://chat.example"), "1.0.0", "stable").Reason);
     }
