@@ -27,7 +27,7 @@ public sealed class RevitApp : IExternalApplication
     internal static RevitExternalEventExecutor? Executor { get; private set; }
 
     /// <summary>The Revit year as a number, such as 2025; 0 when Revit reports none.</summary>
-    internal static int RevitVersion { get; private set; }
+    internal static int RevitVersion => int.TryParse(RevitVersionNumber, out var year) ? year : 0;
 
     internal static string RevitVersionNumber { get; private set; } = string.Empty;
 
@@ -54,7 +54,6 @@ public sealed class RevitApp : IExternalApplication
             Settings = RevitPluginSettings.Load();
             var revit = application.ControlledApplication;
             RevitVersionNumber = revit.VersionNumber ?? string.Empty;
-            RevitVersion = int.TryParse(RevitVersionNumber, out var year) ? year : 0;
             RevitVersionName = revit.VersionName ?? string.Empty;
             RevitUpdate = revit.SubVersionNumber ?? string.Empty;
             RevitBuild = revit.VersionBuild ?? string.Empty;

@@ -138,10 +138,11 @@ internal sealed class IxnonexRevitToolExecutor
             };
         }
 
+        var wanted = category!.Trim();
         return new JObject
         {
             ["category"] = category,
-            ["count"] = elements.Count(element => string.Equals(element.Category!.Name, category!.Trim(), StringComparison.OrdinalIgnoreCase)),
+            ["count"] = elements.Count(element => string.Equals(element.Category!.Name, wanted, StringComparison.OrdinalIgnoreCase)),
         };
     }
 
