@@ -103,9 +103,10 @@ public class RevitPluginSettingsTests
     [InlineData("https://chat.example:443/", "ftp://chat.example/latest.json", "https://chat.example/payload/revit/stable/latest.json", "https://chat.example")]
     [InlineData("not a url", "/relative.json", RevitPluginSettings.DefaultBaseUrl + "/payload/revit/stable/latest.json", RevitPluginSettings.DefaultBaseUrl)]
     [InlineData("http://chat.example", " http://updates.example/latest.json ", "http://updates.example/latest.json", "http://chat.example")]
-    public void The_manifest_address_and_origin_follow_the_base_address(string baseUrl, string manifestUrl, string expectedManifest, string expectedOrigin)
+    [InlineData("https://chat.example", "", "https://chat.example/payload/revit/beta/latest.json", "https://chat.example", " beta ")]
+    public void The_manifest_address_and_origin_follow_the_base_address_and_channel(string baseUrl, string manifestUrl, string expectedManifest, string expectedOrigin, string channel = "stable")
     {
-        var settings = new RevitPluginSettings { BaseUrl = baseUrl, UpdateManifestUrl = manifestUrl };
+        var settings = new RevitPluginSettings { BaseUrl = baseUrl, UpdateManifestUrl = manifestUrl, UpdateChannel = channel };
         Assert.Equal(expectedManifest, settings.UpdateManifestUri.AbsoluteUri);
         Assert.Equal(expectedOrigin, settings.Origin);
     }

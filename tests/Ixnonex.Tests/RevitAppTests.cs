@@ -111,11 +111,13 @@ public class RevitExternalEventExecutorTests
     }
 
     [Fact]
-    public async Task Requests_after_dispose_are_refused()
+    public async Task Requests_after_dispose_are_refused_and_queued_ones_fail()
     {
         var app = new UIApplication();
         var executor = new RevitExternalEventExecutor();
+        var queued = executor.RunOnRevitAsync(_ => 1);
         executor.Dispose();
+        await Assert.ThrowsAsync<ObjectDisposedException>(() => queued.WaitAsync(TimeSpan.FromSeconds(5)));
 
         var ran = false;
         executor.RunOnRevit(_ => ran = true);

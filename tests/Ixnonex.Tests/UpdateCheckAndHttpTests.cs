@@ -75,6 +75,7 @@ public class RevitUpdateManifestTests
     [InlineData("1.10.0", "1.9.0")]
     [InlineData("1.0.0", "1.0.0-rc.1")]
     [InlineData("1.0.0-rc.2", "1.0.0-rc.1")]
+    [InlineData("1.0.0-rc.10", "1.0.0-rc.9")]
     [InlineData("1.0.0+b", "1.0.0+a")]
     [InlineData("1.0.0+build-5", "1.0.0")]
     public void Versions_order_by_core_then_prerelease_then_suffix(string newer, string older)

@@ -1504,11 +1504,11 @@ namespace Ixnonex.Revit.Bridge
                         RevitLogger.Warn("[Revit.Viewpoint] apply-viewpoint: no usable 3D view; camera restore skipped.");
                     }
                 }
-                else if (targetView is not null && !string.IsNullOrWhiteSpace(camera.Value<string>("viewUniqueId")))
+                else if (capturedView)
                 {
                         // This branch is reached only when the camera lacks a usable eye, up or
-                        // forward but names a view. In that case the view itself is treated as the
-                        // restored viewpoint.
+                        // forward but names a view that was found and activated. In that case the
+                        // view itself is treated as the restored viewpoint.
                         appliedView = true;
                         RevitLogger.Info($"[Revit.Viewpoint] apply-viewpoint: restored captured non-3D view; viewType={targetView.ViewType}; viewId={ElementIdValue(targetView.Id)}.");
                 }

@@ -113,7 +113,9 @@ internal sealed class RevitPluginSettings
                 return uri;
             }
 
-            return new Uri(BaseUri, "/payload/revit/stable/latest.json");
+            // A blank channel falls back to "stable", as in the update check.
+            var channel = string.IsNullOrWhiteSpace(UpdateChannel) ? "stable" : UpdateChannel.Trim();
+            return new Uri(BaseUri, "/payload/revit/" + Uri.EscapeDataString(channel) + "/latest.json");
         }
     }
 

@@ -23,6 +23,7 @@ public sealed class RevitExternalEventExecutor : IExternalEventHandler, IDisposa
     /// </summary>
     private readonly ConcurrentQueue<Action<UIApplication>> _queue = new();
     private readonly ExternalEvent _externalEvent;
+    private readonly CancellationTokenSource _disposal = new();
     private bool _disposed;
 
     public RevitExternalEventExecutor()
@@ -82,8 +83,17 @@ public sealed class RevitExternalEventExecutor : IExternalEventHandler, IDisposa
             return completion.Task;
         }
 
+        // Disposal fails a request still in the queue, so its caller does not wait forever.
+        var disposal = _disposal.Token.Register(() => completion.TrySetException(new ObjectDisposedException(nameof(RevitExternalEventExecutor))));
         _queue.Enqueue(app =>
         {
+            disposal.Dispose();
+            // A request whose caller was already told it failed is skipped, so it has no effects.
+            if (completion.Task.IsCompleted)
+            {
+                return;
+            }
+
             try
             {
                 completion.SetResult(action(app));
@@ -98,8 +108,8 @@ public sealed class RevitExternalEventExecutor : IExternalEventHandler, IDisposa
         if (request != ExternalEventRequest.Accepted && request != ExternalEventRequest.Pending)
         {
             RevitLogger.Warn($"[Revit.Exec] ExternalEvent.Raise returned {request}; async request may not run.");
-            // The action stays queued and may still run later; TrySet avoids throwing if the task
-            // has already completed.
+            // The action stays queued, and Execute skips it once the task has failed; TrySet avoids
+            // throwing if the task has already completed.
             completion.TrySetException(new InvalidOperationException(
                 $"Revit external event was not accepted: {request}"));
         }
@@ -159,6 +169,8 @@ public sealed class RevitExternalEventExecutor : IExternalEventHandler, IDisposa
         while (_queue.TryDequeue(out _))
         {
         }
+
+        _disposal.Cancel();
 
         try
         {

@@ -178,10 +178,24 @@ internal sealed class RevitUpdateManifest
         var rightHasPrerelease = HasPrerelease(right);
         if (leftHasPrerelease == rightHasPrerelease)
         {
-            // When both have the same prerelease state, the whole strings are compared
+            // When both have the same prerelease state, the identifiers are compared in turn:
+            // numeric ones as numbers, so "1.0.0-rc.10" is greater than "1.0.0-rc.9", the others
             // case-insensitively, so build suffixes also order: "1.0.0+b" is greater than
-            // "1.0.0+a".
-            return string.Compare(left, right, StringComparison.OrdinalIgnoreCase);
+            // "1.0.0+a". With all shared identifiers equal, the one with more is greater.
+            var leftParts = left.Split('.', '-', '+');
+            var rightParts = right.Split('.', '-', '+');
+            for (var i = 0; i < Math.Min(leftParts.Length, rightParts.Length); i++)
+            {
+                var compare = int.TryParse(leftParts[i], out var leftNumber) && int.TryParse(rightParts[i], out var rightNumber)
+                    ? leftNumber.CompareTo(rightNumber)
+                    : string.Compare(leftParts[i], rightParts[i], StringComparison.OrdinalIgnoreCase);
+                if (compare != 0)
+                {
+                    return compare;
+                }
+            }
+
+            return leftParts.Length.CompareTo(rightParts.Length);
         }
 
         // Release versions outrank prereleases with the same major/minor/patch core.
