@@ -192,9 +192,10 @@ public partial class MainWindow : Window
 
     private void ShowFinish(bool success, string? error)
     {
-        GoToStep(Step.Finish);
         SuccessLayout.Visibility = success ? Visibility.Visible : Visibility.Collapsed;
         ErrorLayout.Visibility = success ? Visibility.Collapsed : Visibility.Visible;
+        // After the layouts, because GoToStep shows Back only when the error layout is visible.
+        GoToStep(Step.Finish);
         if (!success)
         {
             ErrorMessageText.Text = error ?? "Неизвестная ошибка.";

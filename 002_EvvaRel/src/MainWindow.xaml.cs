@@ -219,9 +219,11 @@ public partial class MainWindow : Window
 
     private void ShowFinish(bool success, string? error)
     {
-        GoToStep(Step.Finish);
+        // The layouts are set first, because GoToStep shows Back only when the error layout is
+        // visible.
         SuccessLayout.Visibility = success ? Visibility.Visible : Visibility.Collapsed;
         ErrorLayout.Visibility = success ? Visibility.Collapsed : Visibility.Visible;
+        GoToStep(Step.Finish);
 
         if (!success)
         {
@@ -280,6 +282,7 @@ public partial class MainWindow : Window
                 // label.
                 BtnNext.Content = _launchOptions.UpdateMode ? "Обновить" : "Установить";
                 BtnCancel.Visibility = Visibility.Visible;
+                BtnCancel.IsEnabled = true;
                 UpdateNextEnabled();
                 break;
             case Step.Progress:
