@@ -113,11 +113,15 @@ internal sealed class RevitPluginSettings
                 return uri;
             }
 
-            // A blank channel falls back to "stable", as in the update check.
-            var channel = string.IsNullOrWhiteSpace(UpdateChannel) ? "stable" : UpdateChannel.Trim();
-            return new Uri(BaseUri, "/payload/revit/" + Uri.EscapeDataString(channel) + "/latest.json");
+            return new Uri(BaseUri, "/payload/revit/" + Uri.EscapeDataString(UpdateChannelName) + "/latest.json");
         }
     }
+
+    /// <summary>
+    /// A blank channel falls back to "stable"; others are trimmed but keep their case.
+    /// </summary>
+    [JsonIgnore]
+    public string UpdateChannelName => string.IsNullOrWhiteSpace(UpdateChannel) ? "stable" : UpdateChannel.Trim();
 
     [JsonIgnore]
     public string Origin

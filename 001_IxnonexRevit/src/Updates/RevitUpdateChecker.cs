@@ -26,8 +26,7 @@ internal sealed class RevitUpdateChecker
         var started = Stopwatch.StartNew();
         var currentVersion = CurrentVersion;
         var manifestUri = _settings.UpdateManifestUri;
-        // A blank channel falls back to "stable"; others are trimmed but keep their case.
-        var channel = string.IsNullOrWhiteSpace(_settings.UpdateChannel) ? "stable" : _settings.UpdateChannel.Trim();
+        var channel = _settings.UpdateChannelName;
         // Only scheme, host and port are logged, never the path or query.
         RevitLogger.Info(
             "[Revit.Update] check start; " +
