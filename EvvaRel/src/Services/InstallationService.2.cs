@@ -161,7 +161,7 @@ public sealed class InstallationService
         var payloadBytes = LoadPayloadArchive();
 
         Log("Выбранные версии Revit: " + string.Join(", ", selectedYears) + ".");
-        Log($"[FIX:revit-installer-base-url] baseUrl выбран: {normalizedBaseUrl}.");
+        Log($"[INFO] baseUrl выбран: {normalizedBaseUrl}.");
 
         foreach (var year in selectedYears)
         {
@@ -247,7 +247,7 @@ $@"<?xml version=""1.0"" encoding=""utf-8""?>
         var json = JsonSerializer.Serialize(new PluginSettings { BaseUrl = baseUrl },
             new JsonSerializerOptions { WriteIndented = true });
         File.WriteAllText(path, json + Environment.NewLine, Encoding.UTF8);
-        Log($"[FIX:revit-installer-base-url] settings.json записан: {path}; baseUrl={baseUrl}.");
+        Log($"[INFO] settings.json записан: {path}; baseUrl={baseUrl}.");
     }
 
     private sealed class PluginSettings

@@ -256,7 +256,7 @@ public sealed class InstallationService
 
         Log("Выбранные версии Revit: " + string.Join(", ", selectedYears) + ".");
         Log($"[INFO] Installer operation mode={operationMode}; version={ProductVersion}.");
-        Log("[FIX:revit-installer-base-url] baseUrl выбран: " + normalizedBaseUrl + ".");
+        Log("[INFO] baseUrl выбран: " + normalizedBaseUrl + ".");
 
         foreach (var year in selectedYears)
         {
@@ -367,17 +367,17 @@ public sealed class InstallationService
         settings.BaseUrl = baseUrl;
         settings.PluginVersion = ProductVersion;
 
-        Log($"[FIX:revit-installer-settings-json] Подготовка записи settings.json; baseUrl={baseUrl}; pluginVersion={settings.PluginVersion}.");
+        Log($"[INFO] Подготовка записи settings.json; baseUrl={baseUrl}; pluginVersion={settings.PluginVersion}.");
 
         try
         {
             var json = JsonSerializer.Serialize(settings, new JsonSerializerOptions { WriteIndented = true });
             File.WriteAllText(settingsPath, json + Environment.NewLine, Encoding.UTF8);
-            Log($"[FIX:revit-installer-settings-json] settings.json записан: {settingsPath}; baseUrl={baseUrl}; pluginVersion={settings.PluginVersion}.");
+            Log($"[INFO] settings.json записан: {settingsPath}; baseUrl={baseUrl}; pluginVersion={settings.PluginVersion}.");
         }
         catch (Exception ex)
         {
-            Log("[FIX:revit-installer-settings-json] Ошибка записи settings.json: " + ex.Message);
+            Log("[ERROR] Ошибка записи settings.json: " + ex.Message);
             throw;
         }
     }

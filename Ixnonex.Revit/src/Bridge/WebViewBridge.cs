@@ -127,7 +127,7 @@ namespace Ixnonex.Revit.Bridge
         {
             if (string.IsNullOrWhiteSpace(modelId) || string.IsNullOrWhiteSpace(elementUniqueId))
             {
-                RevitLogger.Warn("[FIX:revit-deep-link] SendElementLink: empty modelId/elementUniqueId; dropped.");
+                RevitLogger.Warn("[Bridge] SendElementLink: empty modelId/elementUniqueId; dropped.");
                 return;
             }
 
@@ -140,11 +140,11 @@ namespace Ixnonex.Revit.Bridge
                 try
                 {
                     _core.PostWebMessageAsJson(json);
-                    RevitLogger.Warn("[FIX:revit-deep-link] Posted insert-deep-link to web.");
+                    RevitLogger.Warn("[Bridge] Posted insert-deep-link to web.");
                 }
                 catch (Exception ex)
                 {
-                    RevitLogger.Warn($"[FIX:revit-deep-link] Failed to post insert-deep-link to web: {ex.Message}");
+                    RevitLogger.Warn($"[Bridge] Failed to post insert-deep-link to web: {ex.Message}");
                 }
             });
         }
@@ -442,7 +442,7 @@ namespace Ixnonex.Revit.Bridge
                 request.Content = new StringContent(presignBody, Encoding.UTF8, "application/json");
                 progress?.Invoke("requesting-upload-url", "Готовлю загрузку скриншота...");
 
-                RevitLogger.Info($"[FIX:legacy-http-cookie] Screenshot presign request prepared; cookieCount={CountCookiePairs(cookieHeader)}; size={fileInfo.Length}; apiHost={presignUrl.Host}.");
+                RevitLogger.Info($"{logScope} Screenshot presign request prepared; cookieCount={CountCookiePairs(cookieHeader)}; size={fileInfo.Length}; apiHost={presignUrl.Host}.");
                 RevitLogger.Debug($"{logScope} Requesting screenshot presign; size={fileInfo.Length}; operationId={operationId}; mode={captureMode}; apiHost={presignUrl.Host}.");
                 // The shared client has the default 100-second timeout, so each request here can
                 // wait that long before the catch below turns it into a skipped upload.
@@ -450,11 +450,11 @@ namespace Ixnonex.Revit.Bridge
                 if (!response.IsSuccessStatusCode)
                 {
                     var errorBody = await response.Content.ReadAsStringAsync().ConfigureAwait(true);
-                    RevitLogger.Warn($"[FIX:legacy-http-cookie] {logScope} screenshot presign failed; status={(int)response.StatusCode}; response={SafeHttpError(errorBody)}.");
+                    RevitLogger.Warn($"{logScope} screenshot presign failed; status={(int)response.StatusCode}; response={SafeHttpError(errorBody)}.");
                     return null;
                 }
 
-                RevitLogger.Info($"[FIX:legacy-http-cookie] Screenshot presign authorized; status={(int)response.StatusCode}.");
+                RevitLogger.Info($"{logScope} Screenshot presign authorized; status={(int)response.StatusCode}.");
                 var raw = await response.Content.ReadAsStringAsync().ConfigureAwait(true);
                 // A body that is not a JSON object throws here and ends in the catch below, which
                 // returns null.
@@ -1164,11 +1164,11 @@ namespace Ixnonex.Revit.Bridge
             var identity = _currentModelProvider?.Invoke();
             if (identity is null)
             {
-                RevitLogger.Warn("[FIX:revit-current-model-resync] request-current-model ignored: no cached model.");
+                RevitLogger.Warn("[Bridge] request-current-model ignored: no cached model.");
                 return;
             }
 
-            RevitLogger.Debug($"[FIX:revit-current-model-resync] request-current-model accepted; modelIdPrefix={ShortId(identity.ModelId)}.");
+            RevitLogger.Debug($"[Bridge] request-current-model accepted; modelIdPrefix={ShortId(identity.ModelId)}.");
             SendCurrentModel(identity);
         }
 

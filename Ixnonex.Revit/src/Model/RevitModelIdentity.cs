@@ -278,12 +278,12 @@ internal sealed class RevitModelIdentity
     /// <summary>
     /// Logs all candidate identity sources for a document for diagnostics.
     /// </summary>
-    public static void LogSpikeDiagnostics(Document? document)
+    public static void LogIdentityDiagnostics(Document? document)
     {
         // Everything here is logged at Warn so it appears under the default Information threshold.
         if (document is null)
         {
-            RevitLogger.Warn("[Revit.Identity][SPIKE] No active document to diagnose.");
+            RevitLogger.Warn("[Revit.Identity] No active document to diagnose.");
             return;
         }
 
@@ -306,7 +306,7 @@ internal sealed class RevitModelIdentity
             var localPath = document.PathName ?? "(unsaved)";
 
             RevitLogger.Warn(
-                $"[Revit.Identity][SPIKE] title={document.Title ?? "(null)"}; " +
+                $"[Revit.Identity] title={document.Title ?? "(null)"}; " +
                 $"projectInfoUniqueId={projectInfoUniqueId}; " +
                 $"isWorkshared={isWorkshared}; " +
                 $"isDetached={isDetached}; " +
@@ -315,7 +315,7 @@ internal sealed class RevitModelIdentity
         }
         catch (Exception ex)
         {
-            RevitLogger.Error("[Revit.Identity][SPIKE] Failed to read spike diagnostics.", ex);
+            RevitLogger.Error("[Revit.Identity] Failed to read identity diagnostics.", ex);
         }
     }
 }

@@ -70,7 +70,7 @@ namespace Ixnonex.Revit.UI
             catch (Exception ex)
             {
                 RevitLogger.Error(
-                    "[FIX:legacy-webview-load-boundary] Loaded handler failed.",
+                    "[Revit.Pane] Loaded handler failed.",
                     ex);
                 ShowHostError(
                     "WebView2 не инициализирован. Установите WebView2 Runtime (Evergreen)." +
@@ -87,7 +87,7 @@ namespace Ixnonex.Revit.UI
             if (string.IsNullOrWhiteSpace(modelId) ||
                 string.IsNullOrWhiteSpace(elementUniqueId))
             {
-                RevitLogger.Warn("[FIX:revit-deep-link] SendElementLink: empty modelId/elementUniqueId; dropped.");
+                RevitLogger.Warn("[Revit.Pane] SendElementLink: empty modelId/elementUniqueId; dropped.");
                 return;
             }
 
@@ -95,12 +95,12 @@ namespace Ixnonex.Revit.UI
             {
                 QueuePendingElementLink(modelId, elementUniqueId);
                 RevitLogger.Warn(
-                    "[FIX:revit-deep-link] SendElementLink queued until WebView is ready. bridgeReady=" +
+                    "[Revit.Pane] SendElementLink queued until WebView is ready. bridgeReady=" +
                     (_bridge != null) + "; navigationReady=" + _navigationReady + ".");
                 return;
             }
 
-            RevitLogger.Warn("[FIX:revit-deep-link] SendElementLink: posting insert-deep-link to web.");
+            RevitLogger.Warn("[Revit.Pane] SendElementLink: posting insert-deep-link to web.");
             _bridge.SendElementLink(modelId, elementUniqueId);
         }
 
@@ -282,7 +282,7 @@ namespace Ixnonex.Revit.UI
             _webView = null;
 
             RevitLogger.Info(
-                "[FIX:revit-webview-disposal] Shutdown started; hasWebView=" + (webView != null) +
+                "[Revit.Pane] Shutdown started; hasWebView=" + (webView != null) +
                 "; isAttached=" + (webView != null && ReferenceEquals(WebViewHost.Child, webView)) + ".");
 
             try
@@ -295,7 +295,7 @@ namespace Ixnonex.Revit.UI
             }
             catch (Exception ex)
             {
-                RevitLogger.Error("[FIX:revit-webview-disposal] WebView event detach failed.", ex);
+                RevitLogger.Error("[Revit.Pane] WebView event detach failed.", ex);
             }
 
             try
@@ -304,7 +304,7 @@ namespace Ixnonex.Revit.UI
             }
             catch (Exception ex)
             {
-                RevitLogger.Error("[FIX:revit-webview-disposal] Bridge disposal failed.", ex);
+                RevitLogger.Error("[Revit.Pane] Bridge disposal failed.", ex);
             }
 
             _bridge = null;
@@ -317,11 +317,11 @@ namespace Ixnonex.Revit.UI
                     WebViewHost.Child = null;
                 }
                 webView?.Dispose();
-                RevitLogger.Info("[FIX:revit-webview-disposal] WebView detached and disposed.");
+                RevitLogger.Info("[Revit.Pane] WebView detached and disposed.");
             }
             catch (Exception ex)
             {
-                RevitLogger.Error("[FIX:revit-webview-disposal] WebView shutdown failed.", ex);
+                RevitLogger.Error("[Revit.Pane] WebView shutdown failed.", ex);
             }
         }
 
@@ -330,7 +330,7 @@ namespace Ixnonex.Revit.UI
             try
             {
                 RevitLogger.Info(
-                    "[FIX:legacy-webview-window] WebView2 assembly audit; coreVersion=" +
+                    "[Revit.Pane] WebView2 assembly audit; coreVersion=" +
                     typeof(CoreWebView2).Assembly.GetName().Version +
                     "; corePath=" + typeof(CoreWebView2).Assembly.Location +
                     "; wpfVersion=" +
@@ -343,18 +343,18 @@ namespace Ixnonex.Revit.UI
                 // visual tree when the core is created.
                 _webView = new WebView2();
                 WebViewHost.Child = _webView;
-                RevitLogger.Info("[FIX:legacy-webview-window] WebView2 control constructed.");
+                RevitLogger.Info("[Revit.Pane] WebView2 control constructed.");
 
                 var userDataFolder = RevitWebViewProfile.ResolveCurrentProcessUserDataFolder();
                 RevitLogger.Info(
-                    "[FIX:legacy-webview-window] WebView2 environment creation started.");
+                    "[Revit.Pane] WebView2 environment creation started.");
                 var environment = await CoreWebView2Environment.CreateAsync(
                     userDataFolder: userDataFolder).ConfigureAwait(true);
                 RevitLogger.Info(
-                    "[FIX:legacy-webview-window] WebView2 environment creation completed.");
+                    "[Revit.Pane] WebView2 environment creation completed.");
                 await _webView.EnsureCoreWebView2Async(environment).ConfigureAwait(true);
                 RevitLogger.Info(
-                    "[FIX:legacy-webview-window] WebView2 controller initialization completed.");
+                    "[Revit.Pane] WebView2 controller initialization completed.");
 
                 // Handlers and the bridge must be attached before Navigate. Otherwise the first
                 // NavigationStarting is never checked and its completion is never seen, which
@@ -443,7 +443,7 @@ namespace Ixnonex.Revit.UI
             if (_currentNavigationId != 0 && e.NavigationId != _currentNavigationId)
             {
                 RevitLogger.Info(
-                    "[FIX:webview-navigation-race] Ignored superseded navigation completion; navigationId=" +
+                    "[Revit.Pane] Ignored superseded navigation completion; navigationId=" +
                     e.NavigationId + "; currentNavigationId=" + _currentNavigationId + ".");
                 return;
             }
@@ -463,7 +463,7 @@ namespace Ixnonex.Revit.UI
             _navigationReady = true;
             HostError.Visibility = System.Windows.Visibility.Collapsed;
             RevitLogger.Info(
-                "[FIX:webview-navigation-race] Current navigation completed; navigationId=" +
+                "[Revit.Pane] Current navigation completed; navigationId=" +
                 e.NavigationId + "; staleErrorCleared=true.");
 
             // The React bridge may attach after the document is technically
@@ -536,7 +536,7 @@ namespace Ixnonex.Revit.UI
             _pendingElementModelId = null;
             _pendingElementUniqueId = null;
 
-            RevitLogger.Warn("[FIX:revit-deep-link] Flushing queued insert-deep-link to web.");
+            RevitLogger.Warn("[Revit.Pane] Flushing queued insert-deep-link to web.");
             _bridge.SendElementLink(modelId, elementUniqueId);
         }
 
@@ -689,7 +689,7 @@ namespace Ixnonex.Revit.UI
                 }
 
                 RevitLogger.Info(
-                    "[FIX:legacy-webview-window] Dockable WebView2 bypassed; revitYear=" +
+                    "[Revit.Pane] Dockable WebView2 bypassed; revitYear=" +
                     RevitApp.RevitVersionNumber +
                     "; uiHost=modeless-window.");
                 var legacyControl = LegacyIxnonexWindow.ShowOrRestore();
@@ -766,7 +766,7 @@ namespace Ixnonex.Revit.UI
                     Text = "ixnonex запустится после нажатия кнопки на ленте.",
                     TextWrapping = TextWrapping.Wrap
                 };
-                RevitLogger.Info("[FIX:legacy-startup-defer] Lightweight pane shell registered; IxnonexPaneControl not created.");
+                RevitLogger.Info("[Revit.Pane] Lightweight pane shell registered; IxnonexPaneControl not created.");
             }
             else
             {
@@ -798,7 +798,7 @@ namespace Ixnonex.Revit.UI
             }
 
             RevitLogger.Info(
-                "[FIX:legacy-webview-window] Creating Revit-owned modeless WebView2 window; revitYear=" +
+                "[Revit.Pane] Creating Revit-owned modeless WebView2 window; revitYear=" +
                 RevitApp.RevitVersionNumber + ".");
             // The shared provider control is reused, so PublishCurrentModelIfCreated reaches the
             // control inside this window.
@@ -840,14 +840,14 @@ namespace Ixnonex.Revit.UI
                 }
 
                 RevitLogger.Info(
-                    "[FIX:legacy-webview-window] Modeless chat window closed and WebView2 disposed.");
+                    "[Revit.Pane] Modeless chat window closed and WebView2 disposed.");
             };
 
             _window = window;
             _control = control;
             window.Show();
             RevitLogger.Info(
-                "[FIX:legacy-webview-window] Modeless chat window shown; host=different-WPF-window; dockablePane=false.");
+                "[Revit.Pane] Modeless chat window shown; host=different-WPF-window; dockablePane=false.");
             return control;
         }
 
@@ -864,7 +864,7 @@ namespace Ixnonex.Revit.UI
             if (window.IsVisible && window.WindowState != WindowState.Minimized)
             {
                 RevitLogger.Info(
-                    "[FIX:legacy-repeat-open] Existing modeless chat window already visible; action=no-op.");
+                    "[Revit.Pane] Existing modeless chat window already visible; action=no-op.");
                 return;
             }
 
@@ -897,12 +897,12 @@ namespace Ixnonex.Revit.UI
                         window.Show();
                     }
                     RevitLogger.Info(
-                        "[FIX:legacy-repeat-open] Deferred modeless window restoration completed; activateCalled=false.");
+                        "[Revit.Pane] Deferred modeless window restoration completed; activateCalled=false.");
                 }
                 catch (Exception ex)
                 {
                     RevitLogger.Error(
-                        "[FIX:legacy-repeat-open] Deferred restoration failed.",
+                        "[Revit.Pane] Deferred restoration failed.",
                         ex);
                 }
                 finally
@@ -927,7 +927,7 @@ namespace Ixnonex.Revit.UI
             catch (Exception ex)
             {
                 RevitLogger.Error(
-                    "[FIX:legacy-webview-window] Shutdown close failed.",
+                    "[Revit.Pane] Shutdown close failed.",
                     ex);
             }
         }
