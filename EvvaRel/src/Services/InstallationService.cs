@@ -607,8 +607,7 @@ public sealed class InstallationService
 
     /// <summary>
     /// Writes the per-user entry that lets the uninstall command run this executable with
-    /// /uninstall. The key path repeats UninstallRegistryKeyName as a literal, so both must change
-    /// together. If the executable path cannot be found, a bare file name is used.
+    /// /uninstall. If the executable path cannot be found, a bare file name is used.
     /// </summary>
     private void RegisterInUninstall()
     {
@@ -616,7 +615,7 @@ public sealed class InstallationService
             ?? Process.GetCurrentProcess().MainModule?.FileName
             ?? "EvvaRel.exe";
 
-        const string key = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\IxnonexRevit";
+        const string key = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\" + UninstallRegistryKeyName;
         using var uninstallKey = Registry.CurrentUser.CreateSubKey(key);
         if (uninstallKey != null)
         {
@@ -665,7 +664,7 @@ public sealed class InstallationService
     private sealed class PluginSettings
     {
         [JsonPropertyName("baseUrl")]
-        public string BaseUrl { get; set; } = "https://ixnonex.ru";
+        public string BaseUrl { get; set; } = DefaultBaseUrl;
 
         [JsonPropertyName("pluginVersion")]
         public string PluginVersion { get; set; } = string.Empty;

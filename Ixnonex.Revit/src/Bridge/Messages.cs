@@ -11,7 +11,7 @@ internal sealed class RevitScreenshotProgressMessage
     /// reads it back into the object.
     /// </summary>
     [JsonProperty("type")]
-    public string Type => "revit-screenshot-progress";
+    public string Type => BridgeMessageTypes.RevitScreenshotProgress;
 
     [JsonProperty("reason")]
     public string? Reason { get; set; }
@@ -23,7 +23,7 @@ internal sealed class RevitScreenshotProgressMessage
     public string Phase { get; set; } = string.Empty;
 
     [JsonProperty("captureMode")]
-    public string CaptureMode { get; set; } = "view";
+    public string CaptureMode { get; set; } = IssueCaptureModes.View;
 
     [JsonProperty("message")]
     public string Message { get; set; } = string.Empty;
@@ -35,7 +35,7 @@ internal sealed class RevitScreenshotProgressMessage
 internal sealed class IssueCaptureProgressMessage
 {
     [JsonProperty("type")]
-    public string Type => "issue-capture-progress";
+    public string Type => BridgeMessageTypes.IssueCaptureProgress;
 
     [JsonProperty("reason")]
     public string? Reason { get; set; }
@@ -47,7 +47,7 @@ internal sealed class IssueCaptureProgressMessage
     public string Phase { get; set; } = string.Empty;
 
     [JsonProperty("captureMode")]
-    public string CaptureMode { get; set; } = "view";
+    public string CaptureMode { get; set; } = IssueCaptureModes.View;
 
     [JsonProperty("message")]
     public string Message { get; set; } = string.Empty;
@@ -59,7 +59,7 @@ internal sealed class IssueCaptureProgressMessage
 internal sealed class CurrentModelMessage
 {
     [JsonProperty("type")]
-    public string Type => "currentModelId";
+    public string Type => BridgeMessageTypes.CurrentModelId;
 
     [JsonProperty("modelId")]
     public string ModelId { get; set; } = string.Empty;
@@ -86,7 +86,7 @@ internal sealed class CurrentModelMessage
 internal sealed class InsertDeepLinkMessage
 {
     [JsonProperty("type")]
-    public string Type => "insert-deep-link";
+    public string Type => BridgeMessageTypes.InsertDeepLink;
 
     [JsonProperty("url")]
     public string Url { get; set; } = string.Empty;
@@ -95,7 +95,7 @@ internal sealed class InsertDeepLinkMessage
 internal sealed class RevitSessionContextMessage
 {
     [JsonProperty("type")]
-    public string Type => "revit-session-context";
+    public string Type => BridgeMessageTypes.RevitSessionContext;
 
     [JsonProperty("organizationId")]
     public string OrganizationId { get; set; } = string.Empty;
@@ -139,7 +139,7 @@ internal sealed class CreateIssueViewpointMessage
 internal sealed class CreateIssueFromSelectionMessage
 {
     [JsonProperty("type")]
-    public string Type => "create-issue-from-selection";
+    public string Type => BridgeMessageTypes.CreateIssueFromSelection;
 
     [JsonProperty("operationId")]
     public string OperationId { get; set; } = string.Empty;
@@ -148,7 +148,7 @@ internal sealed class CreateIssueFromSelectionMessage
     /// Defaults to "selection" here, unlike the "view" default of the screenshot messages.
     /// </summary>
     [JsonProperty("captureMode")]
-    public string CaptureMode { get; set; } = "selection";
+    public string CaptureMode { get; set; } = IssueCaptureModes.Selection;
 
     [JsonProperty("modelId")]
     public string ModelId { get; set; } = string.Empty;
@@ -180,13 +180,13 @@ internal sealed class CapturedRevitIssueMessage
 internal sealed class RevitScreenshotCapturedMessage
 {
     [JsonProperty("type")]
-    public string Type => "revit-screenshot-captured";
+    public string Type => BridgeMessageTypes.RevitScreenshotCaptured;
 
     [JsonProperty("operationId")]
     public string OperationId { get; set; } = string.Empty;
 
     [JsonProperty("captureMode")]
-    public string CaptureMode { get; set; } = "view";
+    public string CaptureMode { get; set; } = IssueCaptureModes.View;
 
     [JsonProperty("modelId")]
     public string ModelId { get; set; } = string.Empty;

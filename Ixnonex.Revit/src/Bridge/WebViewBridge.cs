@@ -274,7 +274,7 @@ namespace Ixnonex.Revit.Bridge
                     {
                         OperationId = captured.Message.OperationId,
                         CaptureMode = captured.Message.CaptureMode,
-                        Phase = "opening-composer",
+                        Phase = IssueCaptureProgressPhases.OpeningComposer,
                         Message = "Открываю форму замечания...",
                     });
 
@@ -284,7 +284,7 @@ namespace Ixnonex.Revit.Bridge
                     {
                         OperationId = captured.Message.OperationId,
                         CaptureMode = captured.Message.CaptureMode,
-                        Phase = "ready",
+                        Phase = IssueCaptureProgressPhases.Ready,
                         Message = "Форма замечания готова.",
                     });
                     RevitLogger.Info(
@@ -296,7 +296,7 @@ namespace Ixnonex.Revit.Bridge
                     {
                         OperationId = captured.Message.OperationId,
                         CaptureMode = captured.Message.CaptureMode,
-                        Phase = "failed",
+                        Phase = IssueCaptureProgressPhases.Failed,
                         Message = "Не удалось открыть форму замечания.",
                         Severity = "error",
                         Reason = ex.GetType().Name,
@@ -355,7 +355,7 @@ namespace Ixnonex.Revit.Bridge
                     {
                         OperationId = captured.Message.OperationId,
                         CaptureMode = captured.Message.CaptureMode,
-                        Phase = "opening-composer",
+                        Phase = IssueCaptureProgressPhases.OpeningComposer,
                         Message = "Открываю форму скриншота...",
                     });
 
@@ -365,7 +365,7 @@ namespace Ixnonex.Revit.Bridge
                     {
                         OperationId = captured.Message.OperationId,
                         CaptureMode = captured.Message.CaptureMode,
-                        Phase = "ready",
+                        Phase = IssueCaptureProgressPhases.Ready,
                         Message = "Скриншот готов.",
                     });
                     RevitLogger.Info(
@@ -377,7 +377,7 @@ namespace Ixnonex.Revit.Bridge
                     {
                         OperationId = captured.Message.OperationId,
                         CaptureMode = captured.Message.CaptureMode,
-                        Phase = "failed",
+                        Phase = IssueCaptureProgressPhases.Failed,
                         Message = "Не удалось открыть форму скриншота.",
                         Severity = "error",
                         Reason = ex.GetType().Name,
@@ -440,7 +440,7 @@ namespace Ixnonex.Revit.Bridge
                 // The raw cookie string is added without header parsing.
                 request.Headers.TryAddWithoutValidation("Cookie", cookieHeader);
                 request.Content = new StringContent(presignBody, Encoding.UTF8, "application/json");
-                progress?.Invoke("requesting-upload-url", "Готовлю загрузку скриншота...");
+                progress?.Invoke(IssueCaptureProgressPhases.RequestingUploadUrl, "Готовлю загрузку скриншота...");
 
                 RevitLogger.Info($"{logScope} Screenshot presign request prepared; cookieCount={CountCookiePairs(cookieHeader)}; size={fileInfo.Length}; apiHost={presignUrl.Host}.");
                 RevitLogger.Debug($"{logScope} Requesting screenshot presign; size={fileInfo.Length}; operationId={operationId}; mode={captureMode}; apiHost={presignUrl.Host}.");
@@ -467,7 +467,7 @@ namespace Ixnonex.Revit.Bridge
                     return null;
                 }
 
-                progress?.Invoke("uploading-screenshot", "Загружаю скриншот...");
+                progress?.Invoke(IssueCaptureProgressPhases.UploadingScreenshot, "Загружаю скриншот...");
                 // The PUT goes to the URL the server returned and carries no session cookie. Only
                 // the presign call is sent with cookies.
                 await PutScreenshotAsync(uploadUrl!, screenshotPath!, fileInfo.Length).ConfigureAwait(true);
@@ -525,29 +525,29 @@ namespace Ixnonex.Revit.Bridge
 
             switch (type)
             {
-                case "zoom-to-element":
+                case BridgeMessageTypes.ZoomToElement:
                     HandleZoomToElement(payload);
                     break;
-                case "show-elements":
+                case BridgeMessageTypes.ShowElements:
                     HandleShowElements(payload);
                     break;
-                case "highlight-elements":
+                case BridgeMessageTypes.HighlightElements:
                     HandleHighlightElements(payload);
                     break;
-                case "apply-viewpoint":
+                case BridgeMessageTypes.ApplyViewpoint:
                     HandleApplyViewpoint(payload);
                     break;
-                case "copy-link-to-selected":
+                case BridgeMessageTypes.CopyLinkToSelected:
                     // Needs no payload. It reads the current selection on the Revit thread.
                     _executor.RunOnRevit(CopyLinkToSelected);
                     break;
-                case "unread-count-updated":
+                case BridgeMessageTypes.UnreadCountUpdated:
                     HandleUnreadCountUpdated(payload);
                     break;
-                case "request-current-model":
+                case BridgeMessageTypes.RequestCurrentModel:
                     HandleRequestCurrentModel();
                     break;
-                case "revit-session-context":
+                case BridgeMessageTypes.RevitSessionContext:
                     HandleRevitSessionContext(payload);
                     break;
                 default:
@@ -1206,7 +1206,7 @@ namespace Ixnonex.Revit.Bridge
             var elementUniqueIds = ParseElementUniqueIds(payload["elements"]);
             // Only "clear" may arrive with no elements. Highlight and isolate need at least one id
             // after parsing.
-            if (mode != "clear" && elementUniqueIds.Count == 0)
+            if (mode != HighlightElementModes.Clear && elementUniqueIds.Count == 0)
             {
                 RevitLogger.Warn($"[Revit.Overlay] highlight-elements has no elements; modelIdPrefix={ShortId(modelId)}; mode={mode}.");
                 return;
@@ -1686,7 +1686,7 @@ namespace Ixnonex.Revit.Bridge
                 ResolvedOverlayElements? resolved = null;
                 // All checks run before the transaction opens. A request that resolves no
                 // elements, or whose view refuses the mode, leaves the existing overlay untouched.
-                if (mode != "clear")
+                if (mode != HighlightElementModes.Clear)
                 {
                     resolved = ResolveElements(doc, elementUniqueIds);
                     if (resolved.Elements.Count == 0)
@@ -1695,13 +1695,13 @@ namespace Ixnonex.Revit.Bridge
                         return;
                     }
 
-                    if (mode == "highlight" && !CanApplyGraphicOverrides(view))
+                    if (mode == HighlightElementModes.Highlight && !CanApplyGraphicOverrides(view))
                     {
                         RevitLogger.Warn($"[Revit.Overlay] highlight: active view does not support graphic overrides; modelIdPrefix={ShortId(requestedModelId)}; viewId={ElementIdValue(view.Id)}.");
                         return;
                     }
 
-                    if (mode == "isolate" && !CanTemporaryIsolate(view))
+                    if (mode == HighlightElementModes.Isolate && !CanTemporaryIsolate(view))
                     {
                         RevitLogger.Warn($"[Revit.Overlay] isolate: active view does not support temporary isolation; modelIdPrefix={ShortId(requestedModelId)}; viewId={ElementIdValue(view.Id)}.");
                         return;
@@ -1715,14 +1715,14 @@ namespace Ixnonex.Revit.Bridge
                     // transaction, so highlight and isolate replace rather than stack. The whole
                     // change is one undo step.
                     var cleared = ClearOverlayForModel(doc, requestedModelId);
-                    if (mode == "clear")
+                    if (mode == HighlightElementModes.Clear)
                     {
                         tx.Commit();
                         RevitLogger.Info($"[Revit.Overlay] Cleared overlay; modelIdPrefix={ShortId(requestedModelId)}; restoredOverrides={cleared.RestoredOverrides}; clearedTemporaryViews={cleared.ClearedTemporaryViews}.");
                         return;
                     }
 
-                    if (mode == "highlight")
+                    if (mode == HighlightElementModes.Highlight)
                     {
                         // Resolved is never null here, because every mode except clear filled it
                         // above.
@@ -1732,7 +1732,7 @@ namespace Ixnonex.Revit.Bridge
                         return;
                     }
 
-                    if (mode == "isolate")
+                    if (mode == HighlightElementModes.Isolate)
                     {
                         var ids = resolved!.Elements.Select(element => element.Id).ToList();
                         view.IsolateElementsTemporary(ids);
@@ -2161,7 +2161,7 @@ namespace Ixnonex.Revit.Bridge
         /// </summary>
         private static bool IsKnownHighlightMode(string mode)
         {
-            return mode == "highlight" || mode == "isolate" || mode == "clear";
+            return mode == HighlightElementModes.Highlight || mode == HighlightElementModes.Isolate || mode == HighlightElementModes.Clear;
         }
 
         private static System.Collections.Generic.IReadOnlyList<string> ParseElementUniqueIds(JToken? token)

@@ -50,7 +50,7 @@ internal static class RevitIssueCapture
             return null!;
         }
 
-        progress?.Invoke("capturing-view", "Собираю данные вида...");
+        progress?.Invoke(IssueCaptureProgressPhases.CapturingView, "Собираю данные вида...");
         var selectedIds = uidoc.Selection.GetElementIds();
         var selectedCount = selectedIds?.Count ?? 0;
         // Only Selection mode needs a selection; View mode goes on with zero selected ids.
@@ -91,7 +91,7 @@ internal static class RevitIssueCapture
             Viewpoint = viewpoint
         };
 
-        progress?.Invoke("exporting-screenshot", "Делаю скриншот текущего вида...");
+        progress?.Invoke(IssueCaptureProgressPhases.ExportingScreenshot, "Делаю скриншот текущего вида...");
         var screenshotPath = TryCaptureActiveViewportPng(uidoc, doc, activeView, operationId);
         // CaptureCamera always returns a JObject, so the cast holds; "viewport" exists only when a
         // frame was captured.
@@ -138,7 +138,7 @@ internal static class RevitIssueCapture
         };
     }
 
-    private static string CaptureModeValue(CaptureMode mode) => mode == CaptureMode.View ? "view" : "selection";
+    private static string CaptureModeValue(CaptureMode mode) => mode == CaptureMode.View ? IssueCaptureModes.View : IssueCaptureModes.Selection;
 
     private static IReadOnlyList<Element> ResolveSelectedElements(Document doc, ICollection<ElementId> selectedIds)
     {

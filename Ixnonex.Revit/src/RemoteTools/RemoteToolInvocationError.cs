@@ -12,7 +12,7 @@
         /// the output unchanged while editing these strings changes it.
         /// </summary>
         [JsonProperty("protocolVersion")]
-        public int ProtocolVersion { get; set; } = 1;
+        public int ProtocolVersion { get; set; } = RemoteToolProtocol.CurrentVersion;
     
         [JsonProperty("callId")]
         public string CallId { get; set; } = string.Empty;
