@@ -73,7 +73,7 @@ public partial class MainWindow : Window
         // Revit install was found. If nothing is detected, every payload year starts checked;
         // otherwise only detected years are checked. For example, payload 2023, 2024 and 2025 with
         // 2024 detected leaves only 2024 checked and labelled.
-        var installed = _launchOptions.UpdateMode
+        var detected = _launchOptions.UpdateMode
             ? new HashSet<string>(_service.DetectInstalledPluginYears())
             : new HashSet<string>(_service.DetectRevitYears());
 
@@ -94,12 +94,12 @@ public partial class MainWindow : Window
         {
             var check = new CheckBox
             {
-                Content = $"Revit {year}" + (installed.Contains(year) ? "  (обнаружен)" : string.Empty),
+                Content = $"Revit {year}" + (detected.Contains(year) ? "  (обнаружен)" : string.Empty),
                 Tag = year,
                 Margin = new Thickness(0, 4, 0, 4),
                 FontFamily = new System.Windows.Media.FontFamily("Segoe UI"),
                 FontSize = 13,
-                IsChecked = installed.Count == 0 || installed.Contains(year)
+                IsChecked = detected.Count == 0 || detected.Contains(year)
             };
             check.Checked += (_, _) => UpdateNextEnabled();
             check.Unchecked += (_, _) => UpdateNextEnabled();

@@ -2235,10 +2235,9 @@ namespace Ixnonex.Revit.Bridge
 
         private string BuildElementDeepLink(string modelId, string elementUniqueId)
         {
-            var origin = _settings.Origin;
             // Both parts are URI-escaped, so a model id containing a space comes out as %20.
             // Origin is prepended as is, so a trailing slash on it would produce "//m/".
-            return origin + "/m/" + Uri.EscapeDataString(modelId) + "/e/" + Uri.EscapeDataString(elementUniqueId);
+            return _settings.Origin + "/m/" + Uri.EscapeDataString(modelId) + "/e/" + Uri.EscapeDataString(elementUniqueId);
         }
 
         /// <summary>

@@ -201,17 +201,17 @@ internal static class RevitIssueCapture
             ["viewType"] = view?.ViewType.ToString() ?? string.Empty
         };
 
-        if (view is View3D isometric)
+        if (view is View3D view3D)
         {
             try
             {
-                var orientation = isometric.GetOrientation();
-                camera["kind"] = isometric.IsPerspective ? "perspective" : "orthographic";
+                var orientation = view3D.GetOrientation();
+                camera["kind"] = view3D.IsPerspective ? "perspective" : "orthographic";
                 camera["eye"] = Xyz(orientation.EyePosition);
                 camera["forward"] = Xyz(orientation.ForwardDirection);
                 camera["up"] = Xyz(orientation.UpDirection);
-                camera["scale"] = isometric.Scale;
-                if (TryCaptureViewportFrame(uidoc, isometric, operationId, out var viewportFrame))
+                camera["scale"] = view3D.Scale;
+                if (TryCaptureViewportFrame(uidoc, view3D, operationId, out var viewportFrame))
                 {
                     camera["schema"] = "ixnonex.revit.viewpoint.v2";
                     camera["viewport"] = viewportFrame;
@@ -283,19 +283,19 @@ internal static class RevitIssueCapture
     /// </summary>
     private static JObject CaptureSectionBox(View view)
     {
-        if (view is not View3D isometric)
+        if (view is not View3D view3D)
         {
             return null!;
         }
 
         try
         {
-            if (!isometric.IsSectionBoxActive)
+            if (!view3D.IsSectionBoxActive)
             {
                 return null!;
             }
 
-            var box = isometric.GetSectionBox();
+            var box = view3D.GetSectionBox();
             return new JObject
             {
                 ["min"] = Xyz(box.Min),

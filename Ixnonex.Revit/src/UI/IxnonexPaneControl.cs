@@ -408,8 +408,7 @@ namespace Ixnonex.Revit.UI
 
         private static Uri BuildChatUri(RevitPluginSettings settings)
         {
-            var uri = settings.BaseUri;
-            var builder = new UriBuilder(uri)
+            var builder = new UriBuilder(settings.BaseUri)
             {
                 Path = "/chats",
                 Query = "host=revit"
